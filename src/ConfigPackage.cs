@@ -3,6 +3,12 @@ using LorreNex.AgentProtocol.Json;
 
 namespace LorreNex.AgentProtocol;
 
+/// <summary>
+/// A config package the agent accepted: its body, the destination indexes it may use and those
+/// its cloud policy dropped, and whether the operator must confirm an opt-out first.
+/// </summary>
+public sealed record AcceptedConfig(JsonObject Body, IReadOnlyList<int> Permitted, IReadOnlyList<int> Dropped, bool NeedsConfirmation);
+
 /// <summary>Config-package validation.</summary>
 public static class ConfigPackage
 {

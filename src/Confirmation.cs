@@ -3,6 +3,32 @@ namespace LorreNex.AgentProtocol;
 using LorreNex.AgentProtocol.Json;
 
 /// <summary>
+/// What the agent knows when a confirmation arrives: its encryption key, the appliance's pinned
+/// signing key, the request it sent (rid, ids, kid, n_a, n_g and hash), the enrolment's current
+/// status, and its local cloud policy.
+/// </summary>
+public sealed record AgentEnrolmentContext(
+    Keys.IProtocolAgreementKey AgentEncKey,
+    EcPublicKey ApplianceSigKey,
+    string Rid,
+    string ApplianceId,
+    string AgentId,
+    string AgentSigKid,
+    string NA,
+    string NG,
+    string RequestHash,
+    string? CurrentStatus,
+    bool CloudDeny,
+    bool CloudOptOut);
+
+/// <summary>
+/// A verified confirmation: its payload, whether the enrolment had already reached a final
+/// status, and on an approval the verified config envelope and the config as accepted (null when
+/// it permits no destination).
+/// </summary>
+public sealed record VerifiedConfirmation(JsonObject Payload, bool AlreadyFinal, VerifiedEnvelope? Config, AcceptedConfig? Accepted);
+
+/// <summary>
 /// lorrenex-enroll-confirm: the appliance's final word on an enrolment, signed by the
 /// appliance and encrypted to the agent. The status decides which fields are present:
 /// n_c and config are present only on an approval. Reason is absent on an approval and
@@ -88,7 +114,7 @@ public static class Confirmation
         };
         // The type header is checked at each layer, so a signed config or other message type
         // cannot be passed off as a confirmation envelope.
-        Jwe envelope = Jwe.Decrypt(Bytes.AsText(bytes), "sb-conf-enc", keys);
+        DecryptedJwe envelope = Jwe.Decrypt(Bytes.AsText(bytes), "sb-conf-enc", keys);
         Jws inner = Jws.Parse(Bytes.AsText(envelope.Plaintext), ["ES384"], ["sb-conf"]);
         inner.VerifyEs(context.ApplianceSigKey);
 

@@ -5,13 +5,47 @@ using LorreNex.AgentProtocol.Keys;
 
 namespace LorreNex.AgentProtocol;
 
+/// <summary>
+/// The appliance's offer as the agent verified it: its payload (appliance_id and n_a among its
+/// members), the appliance's signing and encryption keys, and the offer's hash.
+/// </summary>
+public sealed record VerifiedOffer(JsonObject Payload, EcPublicKey ApplianceSigKey, EcPublicKey ApplianceEncKey, string Hash);
+
+/// <summary>
+/// A verified enrolment request: its hash and, unless it is a retransmission of the stored
+/// request, its payload and the agent's two keys.
+/// </summary>
+public sealed record VerifiedRequest(string Hash, bool Retransmission, JsonObject? Payload, EcPublicKey? AgentSigKey, EcPublicKey? AgentEncKey);
+
+/// <summary>
+/// What the appliance knows when a request arrives: its encryption keys, the install code's
+/// request MAC key and routing id, its own ids, the offers it issued for the code, the hash of a
+/// request already stored for the code, and the agents already enrolled.
+/// </summary>
+public sealed record ApplianceEnrolmentContext(
+    IReadOnlyDictionary<string, IProtocolAgreementKey> ApplianceEncKeys,
+    byte[] RequestMacKey,
+    string Rid,
+    string ApplianceId,
+    string ApplianceSigKid,
+    IReadOnlyCollection<(string OfferHash, string NA, string EncKid)> IssuedOffers,
+    string? StoredRequestHash,
+    IReadOnlyCollection<string>? KnownAgentIds,
+    IReadOnlyCollection<string>? KnownAgentKids,
+    bool AllowTestKeys)
+{
+    /// <summary>True when this appliance issued an offer with this hash and n_a, to this encryption key.</summary>
+    public bool IsIssuedOffer(string offerHash, string nA, string encKid) =>
+        IssuedOffers.Any(offer => offer.OfferHash == offerHash && offer.NA == nA && offer.EncKid == encKid);
+}
+
 /// <summary>Build and verify the enrolment request.</summary>
 public static class EnrolmentRequest
 {
     private static readonly Rule PayloadSchema =
         Schema.Object(
-            ("typ", Schema.String(64, min: 1)),
-            ("v", Schema.Int(0, AgentProtocolConstants.MaxSafeInteger)),
+            ("typ", Schema.String(64, minLength: 1)),
+            ("v", Schema.Int(0, StrictJson.MaxSafeInteger)),
             ("rid", Schema.Bytes(32)),
             ("appliance_id", Schema.Uuid()),
             ("appliance_sig_kid", Schema.Kid()),
@@ -19,13 +53,13 @@ public static class EnrolmentRequest
             ("offer_hash", Schema.Bytes(32)),
             ("n_a", Schema.Bytes(32)),
             ("n_g", Schema.Bytes(32)),
-            ("agent_id", Schema.Uuid(agentSide: true)),
+            ("agent_id", Schema.Uuid(lowercase: true)),
             ("agent_sig_key", Schema.AnyObject()),
             ("agent_enc_key", Schema.AnyObject()),
             ("reply_box", Schema.Bytes(16)),
             ("facts", FactsSchema()),
-            ("iat", Schema.Int(0, AgentProtocolConstants.MaxSafeInteger)),
-            ("exp", Schema.Int(0, AgentProtocolConstants.MaxSafeInteger)));
+            ("iat", Schema.Int(0, StrictJson.MaxSafeInteger)),
+            ("exp", Schema.Int(0, StrictJson.MaxSafeInteger)));
 
     private static Rule FactsSchema()
     {
@@ -47,14 +81,14 @@ public static class EnrolmentRequest
         };
 
         return Schema.Object(
-            ("hostname", Schema.String(253, min: 1)),
+            ("hostname", Schema.String(253, minLength: 1)),
             ("fqdn", Schema.String(253)),
             ("os", Schema.Enum("linux", "windows")),
             ("os_version", Schema.String(128)),
-            ("arch", Schema.String(32, min: 1)),
+            ("arch", Schema.String(32, minLength: 1)),
             ("machine_id", Schema.String(128)),
-            ("agent_version", Schema.String(64, min: 1)),
-            ("capabilities", Schema.List(Schema.String(64, min: 1), 0, 64, sortedUnique: true)),
+            ("agent_version", Schema.String(64, minLength: 1)),
+            ("capabilities", Schema.List(Schema.String(64, minLength: 1), 0, 64, sortedUnique: true)),
             ("install_destinations", Schema.List(destination, 1, 8, sortedUnique: true)),
             ("local_policy", Schema.Object(("cloud_deny", Schema.Bool()), ("cloud_opt_out", Schema.Bool()))));
     }

@@ -4,6 +4,27 @@ using LorreNex.AgentProtocol.Json;
 using LorreNex.AgentProtocol.Keys;
 
 /// <summary>
+/// What the receiver of an envelope knows: its role, id and encryption keys, and the sender's id,
+/// pinned signing key, whether the sender is active, and its pinned key chain.
+/// </summary>
+public sealed record EnvelopeContext(PeerRole ReceiverRole, string ReceiverId,
+    IReadOnlyDictionary<string, IProtocolAgreementKey> ReceiverEncKeys, string SenderId,
+    EcPublicKey SenderSigKey, bool SenderActive, ChainState? SenderChain, bool AllowTestKeys);
+
+/// <summary>
+/// A verified envelope: its payload, the kid that decrypted it (null when signed only), the key
+/// that signed it, and the advanced sender chain when the envelope's body established that key.
+/// </summary>
+public sealed record VerifiedEnvelope(JsonObject Payload, string? EncKid, EcPublicKey SigKey, ChainState? Chain)
+{
+    /// <summary>The payload's typ.</summary>
+    public string Typ => Payload.Str("typ");
+
+    /// <summary>The payload's body.</summary>
+    public JsonObject Body => Payload.Obj("body");
+}
+
+/// <summary>
 /// The signed + encrypted message envelope: a compact JWE whose plaintext is a compact JWS whose
 /// payload is the envelope dictionary below. Both layers must verify or the whole envelope is
 /// rejected. The single exception is the <c>reconcile</c> envelope, which is signed only.
@@ -27,11 +48,11 @@ public static class Envelope
         ("aud", Schema.Uuid()),
         ("aud_kid", audKid),
         ("sender_enc_kid", Schema.Kid()),
-        ("msg_id", Schema.Uuid(lower: true)),
+        ("msg_id", Schema.Uuid(lowercase: true)),
         ("seq", Schema.Int(1, MaxSafeInteger)),
         ("iat", Schema.Int(0, MaxSafeInteger)),
         ("exp", Schema.Int(0, MaxSafeInteger)),
-        ("in_reply_to", Schema.Nullable(Schema.Uuid(lower: true))),
+        ("in_reply_to", Schema.Nullable(Schema.Uuid(lowercase: true))),
         ("body", Schema.AnyObject()));
 
     private static readonly Rule PayloadSchema = PayloadSchemaWith(Schema.Kid());   // pinned / encrypted form
@@ -107,7 +128,7 @@ public static class Envelope
         // else goes to decryption, which rejects it if it is not a valid JWE.
         bool signedOnly = bytes.AsSpan().Count((byte)0x2E) == 2;   // a compact JWS has two dots, a compact JWE four
         DecryptedJwe? envelopeOptions = signedOnly ? null : Jwe.Decrypt(Bytes.AsText(bytes), "sb-env-enc", context.ReceiverEncKeys);
-        Jws bodyJws = signedOnly ? Jws.Parse(Bytes.AsText(bytes), EsAlgs, new HeaderCheck<string>("sb-env-signed")) : Jws.Parse(Bytes.AsText(envelopeOptions!.Plaintext), EsAlgs, new HeaderCheck<string>("sb-env"));
+        Jws bodyJws = signedOnly ? Jws.Parse(Bytes.AsText(bytes), EsAlgs, ["sb-env-signed"]) : Jws.Parse(Bytes.AsText(envelopeOptions!.Plaintext), EsAlgs, ["sb-env"]);
         EcPublicKey sigKey = context.SenderSigKey;
         ChainState? keyChainState = null;
         // A different kid is considered only on encrypted envelopes with a pinned chain; a

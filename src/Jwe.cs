@@ -116,7 +116,7 @@ public static class Jwe
         }
         // The ephemeral key is parsed on the chosen recipient's curve, so a key on another curve
         // is rejected as EpkInvalid.
-        var ephemeral = EcPublicKey.FromJwk(header["epk"], recipient.Curve, Reason.EpkInvalid);
+        var ephemeral = EcPublicKey.FromJwk(header["epk"], [recipient.Curve], Reason.EpkInvalid);
         var iv = Base64Url.Decode(parts[2]);
         var ciphertext = Base64Url.Decode(parts[3]);
         var tag = Base64Url.Decode(parts[4]);
