@@ -115,7 +115,7 @@ public static class Confirmation
         // The type header is checked at each layer, so a signed config or other message type
         // cannot be passed off as a confirmation envelope.
         DecryptedJwe envelope = Jwe.Decrypt(Bytes.AsText(bytes), "sb-conf-enc", keys);
-        Jws inner = Jws.Parse(Bytes.AsText(envelope.Plaintext), ["ES384"], ["sb-conf"]);
+        Jws inner = Jws.Parse(Bytes.AsText(envelope.Plaintext), ["ES256", "ES384"], ["sb-conf"]);
         inner.VerifyEs(context.ApplianceSigKey);
 
         JsonObject payload = StrictJson.DecodeObject(inner.Payload);

@@ -165,9 +165,9 @@ public static class Envelope
         string typ = p.Str("typ");
         string[] set = context.ReceiverRole == PeerRole.Agent ? Wire.ApplianceToAgent : Wire.AgentToAppliance;
         if (!set.Contains(typ, StringComparer.Ordinal)) { throw ProtocolException.Because(Reason.TypNotAllowed, "wrong direction or unknown type"); }
-        // This test uses the receiver's role and the sender's active flag, so it gates only
-        // senders writing to an agent.
-        if (context.ReceiverRole == PeerRole.Agent && !context.SenderActive && typ != "heartbeat")
+        // The appliance is the receiver of an agent's messages, so this gates only agents writing
+        // to the appliance.
+        if (context.ReceiverRole == PeerRole.Appliance && !context.SenderActive && typ != "heartbeat")
         {
             throw ProtocolException.Because(Reason.TypNotAllowed, "an agent that is not active may send only heartbeat");
         }
