@@ -19,7 +19,7 @@ public static class KeyChain
     private static readonly Rule PayloadSchema = Schema.Object(
         ("v", Schema.Literal(1)),
         ("o", Schema.Uuid()),
-        ("subtype", Schema.String(16)),
+        ("subtype", Schema.String(64)),
         ("p", Schema.Kid()),
         ("q", Schema.Int(1, StrictJson.MaxSafeInteger)),
         ("fp", Schema.Nullable(Schema.Kid())),
