@@ -67,7 +67,7 @@ public static class KeyChain
         {
             throw ProtocolException.Because(Reason.KeystmtSeq, $"expected {state.Seq + 1}, got {q}");
         }
-        if (payload.Int("iat") > now + 300)
+        if (payload.Int("iat") > now + Times.Skew)
         {
             throw ProtocolException.Because(Reason.TimeNotYetValid);
         }

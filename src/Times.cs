@@ -4,7 +4,7 @@ namespace LorreNex.AgentProtocol;
 internal static class Times
 {
     /// <summary>Allowed clock skew in seconds.</summary>
-    private const long Skew = 300;
+    public const long Skew = 300;
 
     /// <summary>
     /// Refuse a message issued in the future, living longer than maxLifetime, or expired. With
