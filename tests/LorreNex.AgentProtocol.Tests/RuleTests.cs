@@ -100,17 +100,22 @@ public class RuleTests
     [Fact]
     public void Strict_JSON_keeps_member_order_and_refuses_what_the_profile_forbids()
     {
-        const string text = "{\"z\":[1,-2,true,null],\"a\":{\"s\":\"\\u2028\\\"\"}}";
+        const string text = "{\"z\":[1,-9007199254740991,true,null],\"a\":{\"s\":\"\\u2028\\\"\"}}";
         Assert.Equal(text, StrictJson.Encode(StrictJson.DecodeObject(System.Text.Encoding.UTF8.GetBytes(text))));
+        StrictJson.DecodeObject(System.Text.Encoding.UTF8.GetBytes("{\"a\":" + new string('[', 15) + new string(']', 15) + "}"));
 
         (string Json, Reason Reason)[] cases =
         [
             ("{\"a\":1,\"a\":2}", Reason.JsonDuplicateKey),
             ("{\"a\":1.5}", Reason.JsonNumberInvalid),
+            ("{\"a\":1e2}", Reason.JsonNumberInvalid),
+            ("{\"a\":-0}", Reason.JsonNumberInvalid),
+            ("\uFEFF{}", Reason.JsonInvalid),
             ("{\"a\":9007199254740992}", Reason.JsonNumberInvalid),
             ("{\"a\":1,}", Reason.JsonInvalid),
             ("{\"a\":\"\\ud800\"}", Reason.JsonInvalid),
             (new string('[', 16).Insert(0, "{\"a\":") + new string(']', 16) + "}", Reason.JsonLimits),
+            (string.Concat(Enumerable.Repeat("{\"a\":", 16)) + "{}" + new string('}', 16), Reason.JsonLimits),
         ];
         foreach (var (json, reason) in cases)
         {
