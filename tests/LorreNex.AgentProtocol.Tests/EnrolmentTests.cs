@@ -31,8 +31,8 @@ public class EnrolmentTests
         ["local_policy"] = new JsonObject { ["cloud_deny"] = false, ["cloud_opt_out"] = false },
     };
 
-    private string Request(string agentId = Fixture.AgentId, JsonObject? facts = null) =>
-        EnrolmentRequest.Build(_offer, InstallCode.Parse(_code.Text), _f.AgentSig, _f.AgentEnc.PublicKey, agentId,
+    private string Request(string agentId = Fixture.AgentId, JsonObject? facts = null, EcPublicKey? encKey = null) =>
+        EnrolmentRequest.Build(_offer, InstallCode.Parse(_code.Text), _f.AgentSig, encKey ?? _f.AgentEnc.PublicKey, agentId,
             RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(16), facts ?? Facts(), Fixture.Now);
 
     private ApplianceEnrolmentContext Context(string? storedHash = null, string[]? knownIds = null) =>
@@ -48,6 +48,8 @@ public class EnrolmentTests
         Assert.True(parsed.Pins(_f.ApplianceSig.PublicKey));
         Assert.False(parsed.Pins(_f.AgentSig.PublicKey));
         Assert.Equal(_code.Rid, parsed.Rid);
+        Assert.Equal(_code.OfferMacKey(), parsed.OfferMacKey());
+        Assert.Equal(_code.RequestMacKey(), parsed.RequestMacKey());
     }
 
     [Fact]
@@ -59,6 +61,7 @@ public class EnrolmentTests
 
         Assert.False(verified.Retransmission);
         Assert.Equal(Fixture.AgentId, verified.Payload!.Str("agent_id"));
+        Assert.True(verified.AgentSigKey!.SameKey(_f.AgentSig.PublicKey));
         Assert.True(verified.AgentEncKey!.SameKey(_f.AgentEnc.PublicKey));
         Assert.True(EnrolmentRequest.Verify(request, Context(storedHash: verified.Hash), Fixture.Now).Retransmission);
     }
@@ -86,14 +89,24 @@ public class EnrolmentTests
             EnrolmentRequest.Verify(Request(facts: unsorted), Context(), Fixture.Now)).Reason);
     }
 
+    [Fact]
+    public void An_agent_key_equal_to_1G_is_refused_unless_test_keys_are_allowed()
+    {
+        EcPublicKey generator = EcPublicKey.FromCoordinates(Curve.P256, Curve.P256.ToFixed(Curve.P256.Gx), Curve.P256.ToFixed(Curve.P256.Gy));
+        string request = Request(encKey: generator);
+
+        Assert.Equal(Reason.TestKeyRefused, Assert.Throws<ProtocolException>(() => EnrolmentRequest.Verify(request, Context(), Fixture.Now)).Reason);
+        Assert.True(EnrolmentRequest.Verify(request, Context() with { AllowTestKeys = true }, Fixture.Now).AgentEncKey!.SameKey(generator));
+    }
+
     private string Confirm(string status, string? reason, string requestHash, string? config, string nG) =>
         Confirmation.Build(_f.ApplianceSig, _f.AgentEnc.PublicKey, status, reason, _code.Rid, Fixture.ApplianceId, Fixture.AgentId,
             _f.AgentSig.PublicKey.Kid, _offer.Payload.Str("n_a"), nG, status == "approved" ? Fixture.Random(32) : null,
             requestHash, config, Fixture.Now, Fixture.Now + 3600);
 
-    private AgentEnrolmentContext AgentContext(string requestHash, string nG, bool cloudDeny = false) =>
+    private AgentEnrolmentContext AgentContext(string requestHash, string nG, bool cloudDeny = false, string status = "pending") =>
         new(_f.AgentEnc, _f.ApplianceSig.PublicKey, _code.Rid, Fixture.ApplianceId, Fixture.AgentId, _f.AgentSig.PublicKey.Kid,
-            _offer.Payload.Str("n_a"), nG, requestHash, "pending", cloudDeny, false);
+            _offer.Payload.Str("n_a"), nG, requestHash, status, cloudDeny, false);
 
     [Fact]
     public void An_approval_signed_by_a_P256_appliance_key_carries_a_verified_config()
@@ -109,6 +122,26 @@ public class EnrolmentTests
         Assert.Equal("config", confirmed.Config!.Typ);
         Assert.Equal([0], confirmed.Accepted!.Permitted);
         Assert.Equal([1], confirmed.Accepted.Dropped);
+
+        VerifiedConfirmation again = Confirmation.Verify(Confirm("approved", null, request.Hash, config, nG),
+            AgentContext(request.Hash, nG, status: "approved"), Fixture.Now);
+        Assert.True(again.AlreadyFinal);
+        Assert.Null(again.Config);
+    }
+
+    [Theory]
+    [InlineData("pending", null)]
+    [InlineData("rejected", "operator-rejected")]
+    public void Pending_and_rejected_confirmations_carry_no_config(string status, string? reason)
+    {
+        string hash = Fixture.Random(32);
+        string nG = Fixture.Random(32);
+
+        VerifiedConfirmation confirmed = Confirmation.Verify(Confirm(status, reason, hash, null, nG), AgentContext(hash, nG), Fixture.Now);
+
+        Assert.Equal(status, confirmed.Payload.Str("status"));
+        Assert.False(confirmed.AlreadyFinal);
+        Assert.Null(confirmed.Config);
     }
 
     [Fact]

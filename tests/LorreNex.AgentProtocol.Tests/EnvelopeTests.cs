@@ -80,6 +80,29 @@ public class EnvelopeTests
     }
 
     [Fact]
+    public void A_task_is_taken_only_by_the_agent_it_names()
+    {
+        JsonObject Task(string agentId) => new()
+        {
+            ["task_id"] = Fixture.NewId(),
+            ["attempt"] = 1,
+            ["agent_id"] = agentId,
+            ["target_server_id"] = null,
+            ["target_generation"] = null,
+            ["kind"] = "inventory",
+            ["issued"] = Fixture.Now,
+            ["expires"] = Fixture.Now + 600,
+            ["stages"] = new JsonArray { new JsonObject { ["id"] = "s1", ["type"] = "shell", ["scriptPath"] = "inventory.sh", ["timeout"] = 60, ["failAction"] = "abort" } },
+            ["variables"] = new JsonObject(),
+            ["package"] = "",
+        };
+
+        Assert.Equal("task", Envelope.Verify(_f.ToAgent("task", Task(Fixture.AgentId)), _f.AgentContext(), Fixture.Now).Typ);
+        Assert.Equal(Reason.BindingMismatch, Assert.Throws<ProtocolException>(() =>
+            Envelope.Verify(_f.ToAgent("task", Task(Fixture.NewId())), _f.AgentContext(), Fixture.Now)).Reason);
+    }
+
+    [Fact]
     public void A_key_chain_signed_by_the_key_it_establishes_advances_the_pinned_chain()
     {
         var next = new EcdsaSigningKey(Curve.P256);

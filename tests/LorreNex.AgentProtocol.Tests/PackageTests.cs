@@ -38,8 +38,15 @@ public class PackageTests
         Assert.False(optedOut.NeedsConfirmation);
         Assert.Equal([1], optedOut.Dropped);
 
+        AcceptedConfig denied = ConfigPackage.Accept(config, Fixture.AgentId, 0, cloudDeny: true, optOutFlag: false, fromConfirmation: false);
+        Assert.Equal([0], denied.Permitted);
+        Assert.Equal([1], denied.Dropped);
+
         Assert.Equal(Reason.ConfigVersion, Assert.Throws<ProtocolException>(() => ConfigPackage.Accept(config, Fixture.AgentId, 1, false, false, false)).Reason);
         Assert.Equal(Reason.ConfigAgentId, Assert.Throws<ProtocolException>(() => ConfigPackage.Accept(config, Fixture.NewId(), 0, false, false, false)).Reason);
+
+        config["destinations"] = new JsonArray { config.Arr("destinations")[1] };
+        Assert.Equal(Reason.ConfigNoPermittedDestination, Assert.Throws<ProtocolException>(() => ConfigPackage.Accept(config, Fixture.AgentId, 0, true, false, false)).Reason);
     }
 
     [Theory]
@@ -49,15 +56,18 @@ public class PackageTests
     [InlineData("https://host.123")]
     [InlineData("https://[1::2::3]")]
     [InlineData("https://-bad.example.net")]
+    [InlineData("https://app_01.example.net")]
     public void Destination_urls_outside_the_grammar_are_refused(string url)
     {
         Assert.Equal(Reason.BodySchema, Assert.Throws<ProtocolException>(() => DestinationUrl.Parse(url, Reason.BodySchema)).Reason);
     }
 
     [Fact]
-    public void Destination_urls_classify_their_host()
+    public void Destination_urls_the_gate_passes_classify_their_host()
     {
         Assert.True(DestinationUrl.Parse("https://[::ffff:192.0.2.1]:443/a").IsIpLiteral);
+        Assert.True(DestinationUrl.Parse("https://192.0.2.1:65535").IsIpLiteral);
+        Assert.False(DestinationUrl.Parse("https://appliance.example.net/agent").IsIpLiteral);
         Assert.True(DestinationUrl.Parse("https://eu.cloud.lorrenex.com").IsCloudHost);
         Assert.False(DestinationUrl.Parse("https://notcloud.lorrenex.com").IsCloudHost);
     }
@@ -84,5 +94,8 @@ public class PackageTests
         string[] parts = compact.Split('.');
         parts[3] = Base64Url.Encode([9, 9, 9]);
         Assert.Equal(Reason.DecryptFailed, Assert.Throws<ProtocolException>(() => Jwe.Decrypt(string.Join('.', parts), "sb-test", Fixture.Keys(f.AgentEnc))).Reason);
+        parts = compact.Split('.');
+        parts[1] = "AQ";
+        Assert.Equal(Reason.JweEncryptedKey, Assert.Throws<ProtocolException>(() => Jwe.Decrypt(string.Join('.', parts), "sb-test", Fixture.Keys(f.AgentEnc))).Reason);
     }
 }
