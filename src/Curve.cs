@@ -118,8 +118,9 @@ public sealed class Curve
                 return curve;
             }
         }
-        // A curve without a recognised name is told apart by the coordinate width.
-        return (parameters.Q.X?.Length ?? 0) switch
+        // Only a curve without any name is told apart by the coordinate width; a curve named
+        // otherwise is not a profile curve.
+        return (oid?.Value is null && oid?.FriendlyName is null ? parameters.Q.X?.Length ?? 0 : 0) switch
         {
             32 => P256,
             48 => P384,

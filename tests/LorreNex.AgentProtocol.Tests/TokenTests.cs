@@ -57,6 +57,14 @@ public class TokenTests
         Assert.Equal(Reason.JwkCurveNotAllowed, Refusal(() => EcPublicKey.FromJwk(Generator(), [Curve.P384])));
     }
 
+    [Fact]
+    public void A_platform_key_on_a_named_curve_outside_the_profile_is_refused_whatever_its_width()
+    {
+        using ECDsa brainpool = ECDsa.Create(ECCurve.NamedCurves.brainpoolP256r1);
+
+        Assert.Throws<CryptographicException>(() => Curve.FromParameters(brainpool.ExportParameters(false)));
+    }
+
     [Theory]
     [InlineData("P-256")]
     [InlineData("P-384")]
