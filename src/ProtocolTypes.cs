@@ -13,7 +13,7 @@ public enum PeerRole
 
 /// <summary>
 /// The reason classes of chapters 5, 6 and 8. These are the conformance
-/// tier-2 diagnostics: values are compared, never their prose (work anchor 12).
+/// tier-2 diagnostics: values are compared, never their prose.
 /// </summary>
 public enum Reason
 {

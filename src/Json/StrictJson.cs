@@ -13,7 +13,7 @@ namespace LorreNex.AgentProtocol.Json;
 /// </summary>
 public static class StrictJson
 {
-    /// <summary>Maximum container depth (work anchor 3).</summary>
+    /// <summary>Maximum container depth.</summary>
     public const int MaxDepth = 16;
     /// <summary>Maximum members in any one object.</summary>
     public const int MaxMembers = 256;
@@ -413,7 +413,7 @@ public static class StrictJson
             index < _text.Length && _text[index] >= (byte)'0' && _text[index] <= (byte)'9';
 
         /// <summary>
-        /// Integer-only numbers (work anchor 6): no leading zero, no fraction,
+        /// Integer-only numbers: no leading zero, no fraction,
         /// no exponent, no negative zero, |integer| at most 2^53 - 1.
         /// </summary>
         private JsonNumber ParseNumber()
