@@ -19,22 +19,22 @@ internal static class Bodies
         var localPolicy = Schema.Object(
             ("cloud_deny", Schema.Bool()),
             ("cloud_opt_out", Schema.Bool()));
-        // 9007199254740991 is 2^53 − 1, the largest integer a double holds exactly, so these
-        // values survive JSON readers that use doubles.
-        var targetGenerations = Schema.Map(TargetId, 64, Schema.Int(0, 9007199254740991L), 256);
+        // StrictJson.MaxSafeInteger is 2^53 − 1, the largest integer a double holds exactly, so
+        // these values survive JSON readers that use doubles.
+        var targetGenerations = Schema.Map(TargetId, 64, Schema.Int(0, StrictJson.MaxSafeInteger), 256);
         var admissionInUse = Schema.List(
             Schema.Object(("index", Schema.Int(0, 7)), ("kind", Schema.Enum("direct", "cloud")), ("token_sha256", Schema.Bytes(32))),
             0, 8, false);
         // A key statement is a compact token of at most 65536 characters.
         var statement = Schema.Compact(65536);
-        var seq = Schema.Int(0, 9007199254740991L);
+        var seq = Schema.Int(0, StrictJson.MaxSafeInteger);
         var uuid = Schema.Uuid(lowercase: true);
         var attempt = Schema.Int(1, 1000);
         // probe and probe-reply share this rule object; Check also requires the reply to carry
         // in_reply_to.
         var probe = Schema.Object(
             ("candidate_hash", Schema.Bytes(32)),
-            ("config_version", Schema.Int(1, 9007199254740991L)),
+            ("config_version", Schema.Int(1, StrictJson.MaxSafeInteger)),
             ("nonce", Schema.Bytes(32)),
             ("destination_index", Schema.Int(0, 7)));
         return new Dictionary<string, Rule>(StringComparer.Ordinal)
@@ -90,7 +90,7 @@ internal static class Bodies
                 ("attempt", attempt),
                 ("agent_id", Schema.Uuid(lowercase: true)),
                 ("target_server_id", Schema.Nullable(Schema.String(64, TargetId, 1))),
-                ("target_generation", Schema.Nullable(Schema.Int(1, 9007199254740991L))),
+                ("target_generation", Schema.Nullable(Schema.Int(1, StrictJson.MaxSafeInteger))),
                 ("kind", Schema.Enum("deploy", "inventory", "scan")),
                 ("issued", seq),
                 ("expires", seq),
@@ -150,11 +150,11 @@ internal static class Bodies
         }
         // Both time checks allow 300 s of clock skew. With now = 10000, issued may be up to 10300,
         // and expires must be greater than 9700.
-        if (issued > now + 300L)
+        if (issued > now + Times.Skew)
         {
             throw ProtocolException.Because(Reason.TimeNotYetValid, "task issued in the future");
         }
-        if (expires <= now - 300L)
+        if (expires <= now - Times.Skew)
         {
             throw ProtocolException.Because(Reason.TimeExpired, "task window has passed");
         }

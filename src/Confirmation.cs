@@ -39,7 +39,7 @@ public static class Confirmation
 {
     private static readonly Rule PayloadSchema = Schema.Object(
         ("typ", Schema.String(64)),
-        ("v", Schema.Int(0, 9007199254740991)),
+        ("v", Schema.Int(0, StrictJson.MaxSafeInteger)),
         ("status", Schema.Enum(Wire.ConfirmStatuses)),
         ("rid", Schema.Bytes(32)),
         ("appliance_id", Schema.Uuid()),
@@ -53,8 +53,8 @@ public static class Confirmation
         ("request_hash", Schema.Bytes(32)),
         ("reason", Schema.Nullable(Schema.String(64))),
         ("config", Schema.Nullable(Schema.Compact(65536))),
-        ("iat", Schema.Int(0, 9007199254740991)),
-        ("exp", Schema.Int(0, 9007199254740991)));
+        ("iat", Schema.Int(0, StrictJson.MaxSafeInteger)),
+        ("exp", Schema.Int(0, StrictJson.MaxSafeInteger)));
 
     /// <summary>Build the signed, compact-encrypted confirmation, bound to the request.</summary>
     public static string Build(Keys.IProtocolSigningKey applianceSigKey, EcPublicKey agentEncKey,

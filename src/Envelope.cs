@@ -32,26 +32,20 @@ public sealed record VerifiedEnvelope(JsonObject Payload, string? EncKid, EcPubl
 public static class Envelope
 {
     /// <summary>
-    /// 2^53 - 1, the largest integer a double holds exactly, so every integer field round-trips
-    /// through JSON readers that use doubles.
-    /// </summary>
-    private const long MaxSafeInteger = 9007199254740991L;
-
-    /// <summary>
     /// Both forms share every field except aud_kid, so the signed-only and encrypted payloads can
     /// only differ in that one rule.
     /// </summary>
     private static Rule PayloadSchemaWith(Rule audKid) => Schema.Object(
-        ("v", Schema.Int(0, MaxSafeInteger)),
+        ("v", Schema.Int(0, StrictJson.MaxSafeInteger)),
         ("typ", Schema.String(32, null, 1)),
         ("iss", Schema.Uuid()),
         ("aud", Schema.Uuid()),
         ("aud_kid", audKid),
         ("sender_enc_kid", Schema.Kid()),
         ("msg_id", Schema.Uuid(lowercase: true)),
-        ("seq", Schema.Int(1, MaxSafeInteger)),
-        ("iat", Schema.Int(0, MaxSafeInteger)),
-        ("exp", Schema.Int(0, MaxSafeInteger)),
+        ("seq", Schema.Int(1, StrictJson.MaxSafeInteger)),
+        ("iat", Schema.Int(0, StrictJson.MaxSafeInteger)),
+        ("exp", Schema.Int(0, StrictJson.MaxSafeInteger)),
         ("in_reply_to", Schema.Nullable(Schema.Uuid(lowercase: true))),
         ("body", Schema.AnyObject()));
 
