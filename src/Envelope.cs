@@ -120,9 +120,9 @@ public static class Envelope
         }
         // Counting dots picks the layer: two means a compact JWS with no JWE wrapper; anything
         // else goes to decryption, which rejects it if it is not a valid JWE.
-        bool signedOnly = bytes.AsSpan().Count((byte)0x2E) == 2;   // a compact JWS has two dots, a compact JWE four
-        DecryptedJwe? envelopeOptions = signedOnly ? null : Jwe.Decrypt(Bytes.AsText(bytes), "sb-env-enc", context.ReceiverEncKeys);
-        Jws bodyJws = signedOnly ? Jws.Parse(Bytes.AsText(bytes), EsAlgs, ["sb-env-signed"]) : Jws.Parse(Bytes.AsText(envelopeOptions!.Plaintext), EsAlgs, ["sb-env"]);
+        bool signedOnly = bytes.AsSpan().Count((byte)'.') == 2;   // a compact JWS has two dots, a compact JWE four
+        DecryptedJwe? decrypted = signedOnly ? null : Jwe.Decrypt(Bytes.AsText(bytes), "sb-env-enc", context.ReceiverEncKeys);
+        Jws bodyJws = signedOnly ? Jws.Parse(Bytes.AsText(bytes), EsAlgs, ["sb-env-signed"]) : Jws.Parse(Bytes.AsText(decrypted!.Plaintext), EsAlgs, ["sb-env"]);
         EcPublicKey sigKey = context.SenderSigKey;
         ChainState? keyChainState = null;
         // A different kid is considered only on encrypted envelopes with a pinned chain; a
@@ -154,7 +154,7 @@ public static class Envelope
         if (p.Str("aud") != context.ReceiverId) { throw ProtocolException.Because(Reason.AudMismatch); }
         // Binds the payload to the recipient key that actually decrypted it, so a signed inner JWS
         // cannot be re-encrypted to another of the receiver's keys.
-        if (!signedOnly && p.Str("aud_kid") != envelopeOptions!.Kid) { throw ProtocolException.Because(Reason.AudKidMismatch); }
+        if (!signedOnly && p.Str("aud_kid") != decrypted!.Kid) { throw ProtocolException.Because(Reason.AudKidMismatch); }
         if (p.Int("v") != 1) { throw ProtocolException.Because(Reason.VersionUnsupported); }
         string typ = p.Str("typ");
         string[] set = context.ReceiverRole == PeerRole.Agent ? Wire.ApplianceToAgent : Wire.AgentToAppliance;
@@ -182,7 +182,7 @@ public static class Envelope
         Bodies.Check(typ, p, now);
         // The advanced chain is returned only when it actually supplied the verifying key, so a
         // body restating the pinned head yields null.
-        return new VerifiedEnvelope(p, envelopeOptions?.Kid, sigKey, keyChainState is not null && newHead ? keyChainState : null);
+        return new VerifiedEnvelope(p, decrypted?.Kid, sigKey, keyChainState is not null && newHead ? keyChainState : null);
     }
 
     /// <summary>
