@@ -172,13 +172,13 @@ public static class EnrolmentRequest
         // be checked before the schema is applied; only its presence is tested first.
         EcPublicKey agentSigKey = EcPublicKey.FromJwk(payload["agent_sig_key"], Curve.All, Reason.JwkInvalid);
         inner.VerifyEs(agentSigKey);
-        PayloadSchema.Invoke(payload, Reason.PayloadSchema);
+        PayloadSchema(payload, Reason.PayloadSchema);
         if (payload.Str("typ") != "lorrenex-enroll-request")
         {
             throw ProtocolException.Because(Reason.PayloadTyp);
         }
 
-        if (payload.Int("v") != 1L)
+        if (payload.Int("v") != 1)
         {
             throw ProtocolException.Because(Reason.VersionUnsupported);
         }
