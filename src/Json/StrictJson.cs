@@ -403,14 +403,14 @@ public static class StrictJson
 
         private static int HexValue(byte b) => b switch
         {
-            >= (byte)'0' and <= (byte)'9' => b - (byte)'0',
-            >= (byte)'a' and <= (byte)'f' => b - (byte)'a' + 10,
-            >= (byte)'A' and <= (byte)'F' => b - (byte)'A' + 10,
+            >= (byte)'0' and <= (byte)'9' => b - '0',
+            >= (byte)'a' and <= (byte)'f' => b - 'a' + 10,
+            >= (byte)'A' and <= (byte)'F' => b - 'A' + 10,
             _ => -1
         };
 
         private bool IsDigit(int index) =>
-            index < _text.Length && _text[index] >= (byte)'0' && _text[index] <= (byte)'9';
+            index < _text.Length && _text[index] >= '0' && _text[index] <= '9';
 
         /// <summary>
         /// Integer-only numbers: no leading zero, no fraction,
